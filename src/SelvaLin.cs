@@ -41,9 +41,8 @@ namespace ObnoVio
 
                             if (image != null)
                             {
-                                // Save with no format argument picks the format from the image
-                                // itself and ignores the extension of bmpFileName.
-                                image.Save(bmpFileName);
+                                // Saved as a bitmap, whatever the thumbnail's own format.
+                                image.Save(bmpFileName, System.Drawing.Imaging.ImageFormat.Bmp);
                                 image.Dispose();
                             }
                         }
