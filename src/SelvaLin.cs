@@ -34,17 +34,23 @@ namespace ObnoVio
                         Stream stream = packagePart.GetStream();
                         if (stream != null)
                         {
-                            // The stream is read fully into the image before it is closed, so the
-                            // bitmap is built before the package goes away.
+                            // GDI+ may read the stream for as long as the image lives, so the
+                            // stream is closed only after the image is saved and disposed.
                             System.Drawing.Image image = System.Drawing.Image.FromStream(stream);
-                            stream.Close();
 
                             if (image != null)
                             {
-                                // Saved as a bitmap, whatever the thumbnail's own format.
-                                image.Save(bmpFileName, System.Drawing.Imaging.ImageFormat.Bmp);
-                                image.Dispose();
+                                try
+                                {
+                                    // Saved as a bitmap, whatever the thumbnail's own format.
+                                    image.Save(bmpFileName, System.Drawing.Imaging.ImageFormat.Bmp);
+                                }
+                                finally
+                                {
+                                    image.Dispose();
+                                }
                             }
+                            stream.Close();
                         }
                     }
                 }
