@@ -229,10 +229,10 @@ namespace ObnoVio
 
             // packagePart is null if the main document part is missing, and the resulting
             // exception lands in the caller's catch.
-            PackageRelationshipCollection oel =
+            PackageRelationshipCollection assemblyComponentLinks =
                 packagePart.GetRelationshipsByType(DocumentRelationshipType.AssemblyComponent);
 
-            foreach (PackageRelationship assemblyComponentLink in oel)
+            foreach (PackageRelationship assemblyComponentLink in assemblyComponentLinks)
             {
                 string target = assemblyComponentLink.TargetUri.OriginalString;
                 // The target is split on '#', which drops any fragment. Only the file name of the
