@@ -227,8 +227,8 @@ namespace ObnoVio
             PackagePart packagePart =
                 package.GetPart(new Uri(PackagePartPath.MainDocument, UriKind.RelativeOrAbsolute));
 
-            // packagePart is null if the main document part is missing, and the resulting
-            // exception lands in the caller's catch.
+            // GetPart throws if the main document part is missing, and the exception lands in
+            // the caller's catch.
             PackageRelationshipCollection assemblyComponentLinks =
                 packagePart.GetRelationshipsByType(DocumentRelationshipType.AssemblyComponent);
 
